@@ -48,7 +48,7 @@ internal sealed class UpdateManager
             }
             response.EnsureSuccessStatusCode();
             // The response body is capped at 24,000 bytes before it is parsed.
-            byte[] payload = await ApiClient.ReadBoundedAsync(response.Content, 24_000);
+            byte[] payload = await ApiClient.ReadBoundedAsync(response.Content, 24_000, default);
             JsonObject payloadJson = J.Parse(Encoding.UTF8.GetString(payload));
             if (!J.B(payloadJson, "available"))
             {

@@ -35,5 +35,5 @@ public static class JsonExtensions
     /// Lowercase hex SHA-256 of the UTF-8 bytes, always 64 characters.
     /// </summary>
     public static string Hash(string text) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(text)));
-    public static JsonArray Array(IEnumerable<string> values) => new JsonArray([.. values.Select(x => (JsonNode?)JsonValue.Create(x))]);
+    public static JsonArray Array(params IEnumerable<string> values) => new JsonArray([.. values.Select(x => (JsonNode?)JsonValue.Create(x))]);
 }
