@@ -24,15 +24,15 @@ public sealed class AppController : IDisposable
     public JsonObject Settings { get; }
     public JsonObject? Dialog { get; private set; }
     public BrokerStatus Tunnel { get; private set; } = new BrokerStatus(false, false, false, "Проверяем службу…", "");
-    public bool Admin => Constants.IsAdmin(J.S(Me, "role"), adminExpiry);
-    public string Theme => J.S(Settings, "theme", "auto");
-    public string Installation => J.S(Settings, "installation", "");
+    public bool Admin => Constants.IsAdmin(JsonExtensions.GetString(Me, "role"), adminExpiry);
+    public string Theme => JsonExtensions.GetString(Settings, "theme", "auto");
+    public string Installation => JsonExtensions.GetString(Settings, "installation", "");
     /// <summary>
     /// Identity key of the form auth_method:id:login, where login is browser_login or else
     /// username. It decides whether the setup reminder was already shown, and it names the
     /// per-account local app-routing store.
     /// </summary>
-    string Account => J.S(Me, "auth_method") + ":" + J.N(Me, "id") + ":" + J.S(Me, "browser_login", J.S(Me, "username"));
+    string Account => JsonExtensions.GetString(Me, "auth_method") + ":" + JsonExtensions.GetLong(Me, "id") + ":" + JsonExtensions.GetString(Me, "browser_login", JsonExtensions.GetString(Me, "username"));
 
     /// <summary>
     /// Shows the email/password setup hint at most once per account key. It is skipped while
@@ -41,8 +41,8 @@ public sealed class AppController : IDisposable
     void RemindAccount()
     {
         if (Me is null || Dialog is not null || remindedAccount == Account) return;
-        bool mail = J.B(Me, "email_setup_available") && !J.B(Me, "email_verified");
-        bool password = J.B(Me, "browser_password_available") && !J.B(Me, "web_access");
+        bool mail = JsonExtensions.GetBool(Me, "email_setup_available") && !JsonExtensions.GetBool(Me, "email_verified");
+        bool password = JsonExtensions.GetBool(Me, "browser_password_available") && !JsonExtensions.GetBool(Me, "web_access");
         if (!mail && !password) return;
         remindedAccount = Account;
         string text = mail && password ? "Подтвердите электронную почту и создайте пароль для входа через браузер."
@@ -58,7 +58,7 @@ public sealed class AppController : IDisposable
     /// Profiles come from the "catalog" array of the selected subscription's document. A missing
     /// document gives an empty list, not an error.
     /// </summary>
-    public IEnumerable<ServerProfile> Profiles => catalogs[selectedSubscription] is { } doc ? J.A(doc, "catalog").Select(x => ServerProfile.From(x!)) : Enumerable.Empty<ServerProfile>();
+    public IEnumerable<ServerProfile> Profiles => catalogs[selectedSubscription] is { } doc ? JsonExtensions.GetArray(doc, "catalog").Select(x => ServerProfile.From(x!)) : Enumerable.Empty<ServerProfile>();
     string selectedSubscription = "", selectedServer = "", routingLink = "";
     string fingerprint = "", error = "", refreshMessage = "", appliedConfig = "";
     long revision, updated, adminExpiry;
@@ -90,7 +90,7 @@ public sealed class AppController : IDisposable
         // A fresh random installation id is created and saved once. Every later device request
         // reuses it.
         Settings = Store.Read("settings") ?? new JsonObject();
-        if (J.S(Settings, "installation") == "")
+        if (JsonExtensions.GetString(Settings, "installation") == "")
         {
             Settings["installation"] = Guid.NewGuid().ToString();
             Store.Save("settings", Settings);
@@ -100,32 +100,32 @@ public sealed class AppController : IDisposable
         JsonObject? snapshot = Store.Read("snapshot");
         // The snapshot is restored only if it was saved for the current API origin. Data from
         // another backend is ignored.
-        if (snapshot is not null && J.S(snapshot, "origin") == Api.Origin.GetLeftPart(UriPartial.Authority))
+        if (snapshot is not null && JsonExtensions.GetString(snapshot, "origin") == Api.Origin.GetLeftPart(UriPartial.Authority))
         {
             Me = snapshot["me"]?.DeepClone() as JsonObject;
             // The role is forced to "user" on restore, so admin rights are never taken from disk.
             // They have to be confirmed again through AdminAccessAsync.
             if (Me is not null) Me["role"] = "user";
-            subscriptions = J.A(snapshot, "subscriptions");
-            catalogs = J.O(snapshot, "profiles");
-            policy = J.O(snapshot, "policy");
-            revision = J.N(snapshot, "revision");
-            updated = J.N(snapshot, "updated");
-            fingerprint = J.S(snapshot, "fingerprint");
+            subscriptions = JsonExtensions.GetArray(snapshot, "subscriptions");
+            catalogs = JsonExtensions.GetObject(snapshot, "profiles");
+            policy = JsonExtensions.GetObject(snapshot, "policy");
+            revision = JsonExtensions.GetLong(snapshot, "revision");
+            updated = JsonExtensions.GetLong(snapshot, "updated");
+            fingerprint = JsonExtensions.GetString(snapshot, "fingerprint");
             // A managed policy link replaces the bundled routing file's link. An unmanaged policy
             // keeps the bundled one.
-            if (J.B(policy, "managed")) routingLink = J.S(policy, "link", routingLink);
+            if (JsonExtensions.GetBool(policy, "managed")) routingLink = JsonExtensions.GetString(policy, "link", routingLink);
         }
-        selectedSubscription = J.S(Settings, "subscription");
-        selectedServer = J.S(Settings, "server");
+        selectedSubscription = JsonExtensions.GetString(Settings, "subscription");
+        selectedServer = JsonExtensions.GetString(Settings, "server");
         EnsureSelection();
         LoadLocalApps();
-        appliedConfig = J.S(Settings, "appliedConfig");
+        appliedConfig = JsonExtensions.GetString(Settings, "appliedConfig");
     }
     void Notify() => Changed?.Invoke();
     public void ShowProgress() => Notify();
     JsonObject Device() => new() { ["installation_id"] = Installation, ["model"] = "AGE Windows x64" };
-    JsonObject ManagedApps => J.O(policy, "windows_apps");
+    JsonObject ManagedApps => JsonExtensions.GetObject(policy, "windows_apps");
     public JsonObject State()
     {
         JsonArray servers = new();
@@ -135,7 +135,7 @@ public sealed class AppController : IDisposable
         // Builds the full view model the UI renders. An admin sees every tab except "admin" plus
         // the admin-only actions, and anyone else sees all tabs and no actions. Servers that were
         // never probed show "—" as their latency.
-        return new JsonObject { ["version"] = "1.1.6", ["loggedIn"] = Me is not null, ["name"] = J.S(Me, "browser_login", J.S(Me, "first_name", "AGE")), ["admin"] = Admin, ["adminExpiry"] = adminExpiry, ["theme"] = Theme, ["subscriptions"] = new JsonArray(subscriptions.Select(x => (JsonNode?)new JsonObject { ["key"] = J.S(x, "key"), ["name"] = J.S(x, "name"), ["status"] = J.S(x, "status"), ["selected"] = J.S(x, "key") == selectedSubscription }).ToArray()), ["profiles"] = servers, ["refreshing"] = refreshing, ["probing"] = probing, ["refreshMessage"] = refreshMessage, ["error"] = error, ["routing"] = SafeRoutingTitle(), ["tunnel"] = JsonSerializer.SerializeToNode(Tunnel, J.Options), ["dialog"] = Dialog?.DeepClone(), ["menu"] = J.Array(tabs.Where(x => x != "admin" || !Admin).Concat(Admin ? actions : Array.Empty<string>())), ["autostart"] = J.B(Settings, "autostart") };
+        return new JsonObject { ["version"] = "1.1.6", ["loggedIn"] = Me is not null, ["name"] = JsonExtensions.GetString(Me, "browser_login", JsonExtensions.GetString(Me, "first_name", "AGE")), ["admin"] = Admin, ["adminExpiry"] = adminExpiry, ["theme"] = Theme, ["subscriptions"] = new JsonArray(subscriptions.Select(x => (JsonNode?)new JsonObject { ["key"] = JsonExtensions.GetString(x, "key"), ["name"] = JsonExtensions.GetString(x, "name"), ["status"] = JsonExtensions.GetString(x, "status"), ["selected"] = JsonExtensions.GetString(x, "key") == selectedSubscription }).ToArray()), ["profiles"] = servers, ["refreshing"] = refreshing, ["probing"] = probing, ["refreshMessage"] = refreshMessage, ["error"] = error, ["routing"] = SafeRoutingTitle(), ["tunnel"] = JsonSerializer.SerializeToNode(Tunnel, JsonExtensions.Options), ["dialog"] = Dialog?.DeepClone(), ["menu"] = JsonExtensions.Array(tabs.Where(x => x != "admin" || !Admin).Concat(Admin ? actions : Array.Empty<string>())), ["autostart"] = JsonExtensions.GetBool(Settings, "autostart") };
     }
     string SafeRoutingTitle()
     {
@@ -146,15 +146,15 @@ public sealed class AppController : IDisposable
     /// The per-account app rules live under "apps-" plus the first 24 characters of the account
     /// key's hash. After a login they are reloaded, so rules do not leak between accounts.
     /// </summary>
-    void LoadLocalApps() => localApps = Store.Read("apps-" + J.Hash(Account)[..24]) ?? new JsonObject();
+    void LoadLocalApps() => localApps = Store.Read("apps-" + JsonExtensions.Hash(Account)[..24]) ?? new JsonObject();
     void EnsureSelection()
     {
         // If the saved subscription no longer exists, selection falls back to the first
         // subscription, or to "" if the list is empty, and the server choice is cleared. The
         // server then falls back to the first available profile.
-        if (!subscriptions.Any(x => J.S(x, "key") == selectedSubscription))
+        if (!subscriptions.Any(x => JsonExtensions.GetString(x, "key") == selectedSubscription))
         {
-            selectedSubscription = J.S(subscriptions.FirstOrDefault(), "key");
+            selectedSubscription = JsonExtensions.GetString(subscriptions.FirstOrDefault(), "key");
             selectedServer = "";
         }
         if (!Profiles.Any(x => x.Id == selectedServer && x.Available)) selectedServer = Profiles.FirstOrDefault(x => x.Available)?.Id ?? "";
@@ -229,7 +229,7 @@ public sealed class AppController : IDisposable
             // cabinet's account view are reset, and the check is repeated against the new origin.
             if (check["migration"] is JsonObject moved)
             {
-                await Api.MigrateAsync(J.S(moved, "api_base"), J.S(moved, "ticket"), Installation, nextMe, lifetime.Token);
+                await Api.MigrateAsync(JsonExtensions.GetString(moved, "api_base"), JsonExtensions.GetString(moved, "ticket"), Installation, nextMe, lifetime.Token);
                 Settings["origin"] = Api.Origin.GetLeftPart(UriPartial.Authority);
                 adminExpiry = 0;
                 AccountCleared?.Invoke();
@@ -237,25 +237,25 @@ public sealed class AppController : IDisposable
                 CookiesChanged?.Invoke();
             }
             if (epoch != sessionEpoch) return;
-            var nextPolicy = J.O(check, "routing_policy");
-            string nextLink = J.B(nextPolicy, "managed") ? J.S(nextPolicy, "link") : routingLink;
+            var nextPolicy = JsonExtensions.GetObject(check, "routing_policy");
+            string nextLink = JsonExtensions.GetBool(nextPolicy, "managed") ? JsonExtensions.GetString(nextPolicy, "link") : routingLink;
             // Decode and ValidateApps run before any state is assigned, so a policy that fails
             // them throws into the general catch. The previous data then stays in use.
             Routing.Decode(nextLink);
-            Routing.ValidateApps(J.O(nextPolicy, "windows_apps"));
+            Routing.ValidateApps(JsonExtensions.GetObject(nextPolicy, "windows_apps"));
             // Catalogs are downloaded again only when forced, when the account changed, when
             // revision, fingerprint or policy stamp differ, or when the last update is at least
             // 900 s (15 min) old. Otherwise the cached catalogs are kept.
-            bool changed = force || Me is null || J.N(nextMe, "id") != J.N(Me, "id") || J.S(nextMe, "auth_method") != J.S(Me, "auth_method") || J.S(nextMe, "browser_login") != J.S(Me, "browser_login") || revision != J.N(check, "revision") || fingerprint != J.S(check, "fingerprint") || J.S(policy, "stamp") != J.S(nextPolicy, "stamp") || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - updated >= 900;
-            JsonArray nextSubs = J.A(J.O(check, "subscriptions"), "items");
+            bool changed = force || Me is null || JsonExtensions.GetLong(nextMe, "id") != JsonExtensions.GetLong(Me, "id") || JsonExtensions.GetString(nextMe, "auth_method") != JsonExtensions.GetString(Me, "auth_method") || JsonExtensions.GetString(nextMe, "browser_login") != JsonExtensions.GetString(Me, "browser_login") || revision != JsonExtensions.GetLong(check, "revision") || fingerprint != JsonExtensions.GetString(check, "fingerprint") || JsonExtensions.GetString(policy, "stamp") != JsonExtensions.GetString(nextPolicy, "stamp") || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - updated >= 900;
+            JsonArray nextSubs = JsonExtensions.GetArray(JsonExtensions.GetObject(check, "subscriptions"), "items");
             var maps = new JsonObject();
             if (changed)
                 foreach (var sub in nextSubs)
-                    if (J.S(sub, "status") is "active" or "pending")
+                    if (JsonExtensions.GetString(sub, "status") is "active" or "pending")
                     {
                         JsonObject payload = Device(); payload["os_version"] = Environment.OSVersion.Version.ToString();
-                        var doc = await Api.RequestAsync($"/api/mobile/subscriptions/{Uri.EscapeDataString(J.S(sub, "key"))}/profiles", payload);
-                        maps[J.S(sub, "key")] = doc;
+                        var doc = await Api.RequestAsync($"/api/mobile/subscriptions/{Uri.EscapeDataString(JsonExtensions.GetString(sub, "key"))}/profiles", payload);
+                        maps[JsonExtensions.GetString(sub, "key")] = doc;
                     }
             // A second epoch check follows the network calls, because a login or logout during
             // these awaits must not let old-session data overwrite the new session.
@@ -265,7 +265,7 @@ public sealed class AppController : IDisposable
             if (changed) catalogs = maps;
             policy = (JsonObject)nextPolicy.DeepClone();
             routingLink = nextLink;
-            revision = J.N(check, "revision"); fingerprint = J.S(check, "fingerprint"); updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            revision = JsonExtensions.GetLong(check, "revision"); fingerprint = JsonExtensions.GetString(check, "fingerprint"); updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             EnsureSelection(); SaveSelection(); LoadLocalApps();
             // The snapshot is written before the ack, so the revision reported to the service has
             // already been saved locally.
@@ -298,7 +298,7 @@ public sealed class AppController : IDisposable
     /// rules, selected subscription and server, and that server's outbound and balance JSON. It is
     /// compared with appliedConfig to detect drift.
     /// </summary>
-    string ActiveConfiguration() => J.Hash(Api.Origin.GetLeftPart(UriPartial.Authority)
+    string ActiveConfiguration() => JsonExtensions.Hash(Api.Origin.GetLeftPart(UriPartial.Authority)
         + routingLink + ManagedApps.ToJsonString() + selectedSubscription + selectedServer
         + Profiles.FirstOrDefault(x => x.Id == selectedServer)?.Outbound?.ToJsonString()
         + Profiles.FirstOrDefault(x => x.Id == selectedServer)?.Balance?.ToJsonString());
@@ -360,7 +360,7 @@ public sealed class AppController : IDisposable
     public async Task PairAsync(bool admin)
     {
         var data = await Api.RequestAsync("/api/mobile/pair/start", new JsonObject { ["role"] = admin ? "admin" : "user" });
-        Show("pair", admin ? "Подтверждение администратора" : "Вход через Telegram", "Сравните код с сообщением в Telegram и подтвердите вход.", new JsonObject { ["code"] = J.S(data, "code"), ["url"] = J.S(data, "telegram_url") });
+        Show("pair", admin ? "Подтверждение администратора" : "Вход через Telegram", "Сравните код с сообщением в Telegram и подтвердите вход.", new JsonObject { ["code"] = JsonExtensions.GetString(data, "code"), ["url"] = JsonExtensions.GetString(data, "telegram_url") });
         // The epoch is captured after Show, because Show itself bumps pairEpoch. Capturing it
         // earlier would end the loop at once.
         int epoch = pairEpoch;
@@ -372,9 +372,9 @@ public sealed class AppController : IDisposable
             if (epoch != pairEpoch) return;
             try
             {
-                var reply = await Api.RequestAsync("/api/mobile/pair/poll", new JsonObject { ["id"] = J.S(data, "id"), ["secret"] = J.S(data, "secret") });
+                var reply = await Api.RequestAsync("/api/mobile/pair/poll", new JsonObject { ["id"] = JsonExtensions.GetString(data, "id"), ["secret"] = JsonExtensions.GetString(data, "secret") });
                 if (epoch != pairEpoch) return;
-                if (J.S(reply, "state") != "approved") continue;
+                if (JsonExtensions.GetString(reply, "state") != "approved") continue;
                 // On approval the session epoch moves forward, so an older refresh discards its
                 // results. The forced refresh then loads the new account.
                 sessionEpoch++; adminExpiry = 0; Dialog = null;
@@ -400,10 +400,10 @@ public sealed class AppController : IDisposable
         JsonObject status;
         try { status = await Api.RequestAsync("/api/mobile/admin/status"); }
         catch (ApiException ex) when (ex.Status is 401 or 403) { await PairAsync(true); return; }
-        if (J.B(status, "enabled")) { Show("otp", "Authenticator", "Введите одноразовый код или резервный код."); return; }
-        if (!J.B(status, "fresh_telegram")) { await PairAsync(true); return; }
+        if (JsonExtensions.GetBool(status, "enabled")) { Show("otp", "Authenticator", "Введите одноразовый код или резервный код."); return; }
+        if (!JsonExtensions.GetBool(status, "fresh_telegram")) { await PairAsync(true); return; }
         var setup = await Api.RequestAsync("/api/mobile/admin/setup", new JsonObject());
-        Show("otpSetup", "Привязка Authenticator", "Добавьте аккаунт в Microsoft Authenticator или совместимое приложение.", new JsonObject { ["secret"] = J.S(setup, "secret"), ["uri"] = J.S(setup, "otpauth_uri") });
+        Show("otpSetup", "Привязка Authenticator", "Добавьте аккаунт в Microsoft Authenticator или совместимое приложение.", new JsonObject { ["secret"] = JsonExtensions.GetString(setup, "secret"), ["uri"] = JsonExtensions.GetString(setup, "otpauth_uri") });
     }
     public async Task VerifyOtpAsync(string code, bool setup)
     {
@@ -412,11 +412,11 @@ public sealed class AppController : IDisposable
         JsonObject me = await Api.RequestAsync("/api/me");
         // The code counts only if the server now reports the admin role. The expiry from the
         // verify result then bounds how long Admin stays true.
-        if (J.S(me, "role") != "admin") throw new InvalidDataException("Административный доступ не подтверждён");
-        Me = me; adminExpiry = J.N(result, "expires"); Dialog = null; CookiesChanged?.Invoke(); Notify();
+        if (JsonExtensions.GetString(me, "role") != "admin") throw new InvalidDataException("Административный доступ не подтверждён");
+        Me = me; adminExpiry = JsonExtensions.GetLong(result, "expires"); Dialog = null; CookiesChanged?.Invoke(); Notify();
         // Recovery codes come back only when the server returns them, for example on first setup.
         // Otherwise the admin cabinet opens at once.
-        if (J.A(result, "recovery_codes").Count > 0)
+        if (JsonExtensions.GetArray(result, "recovery_codes").Count > 0)
             Show("recovery", "Резервные коды", "Сохраните коды вне компьютера. Каждый используется один раз.", new JsonObject { ["codes"] = result["recovery_codes"]!.DeepClone() });
         else OpenCabinet?.Invoke("dashboard");
     }
@@ -429,7 +429,7 @@ public sealed class AppController : IDisposable
     }
     public async Task SelectSubscriptionAsync(string key)
     {
-        if (!subscriptions.Any(x => J.S(x, "key") == key)) return;
+        if (!subscriptions.Any(x => JsonExtensions.GetString(x, "key") == key)) return;
         // A subscription switch reconnects only if the tunnel was active or busy. The server
         // selection is reset to the first available profile.
         bool reconnect = Tunnel.Active || Tunnel.Busy;
@@ -531,7 +531,7 @@ public sealed class AppController : IDisposable
         SemaphoreSlim gate = new(2);
         // The probe URL comes from the selected subscription's document, with a fixed default when
         // that document does not set one.
-        string target = J.S(catalogs[selectedSubscription], "probe_url", "https://www.google.com/generate_204");
+        string target = JsonExtensions.GetString(catalogs[selectedSubscription], "probe_url", "https://www.google.com/generate_204");
         await Task.WhenAll(targets.Select(async p =>
         {
             await gate.WaitAsync();
@@ -550,7 +550,7 @@ public sealed class AppController : IDisposable
         // Choosing "default" removes the local rule, so the process follows the normal routing
         // again. Rules locked by managed policy cannot be changed here.
         if (mode == "default") localApps.Remove(process); else localApps[process] = mode;
-        Store.Save("apps-" + J.Hash(Account)[..24], localApps); Notify();
+        Store.Save("apps-" + JsonExtensions.Hash(Account)[..24], localApps); Notify();
         // An active tunnel is restarted so the broker picks up the new local rules.
         if (Tunnel.Active) await ConnectAsync();
     }
@@ -560,8 +560,8 @@ public sealed class AppController : IDisposable
         // The list merges installed apps, local rules and managed vpn/direct entries, removes
         // duplicates ignoring case, and sorts by file name. A trailing '/' is trimmed before the
         // name is taken.
-        foreach (var path in installed.Concat(localApps.Select(x => x.Key)).Concat(J.A(ManagedApps, "vpn").Concat(J.A(ManagedApps, "direct")).Select(x => x.ToString())).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => Path.GetFileName(x.TrimEnd('/')), StringComparer.OrdinalIgnoreCase))
-            entries.Add(new JsonObject { ["name"] = Path.GetFileNameWithoutExtension(path.TrimEnd('/')), ["path"] = path, ["locked"] = Routing.Locked(ManagedApps, path), ["mode"] = Routing.Locked(ManagedApps, path) ?? J.S(localApps, path, "default") });
+        foreach (var path in installed.Concat(localApps.Select(x => x.Key)).Concat(JsonExtensions.GetArray(ManagedApps, "vpn").Concat(JsonExtensions.GetArray(ManagedApps, "direct")).Select(x => x.ToString())).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => Path.GetFileName(x.TrimEnd('/')), StringComparer.OrdinalIgnoreCase))
+            entries.Add(new JsonObject { ["name"] = Path.GetFileNameWithoutExtension(path.TrimEnd('/')), ["path"] = path, ["locked"] = Routing.Locked(ManagedApps, path), ["mode"] = Routing.Locked(ManagedApps, path) ?? JsonExtensions.GetString(localApps, path, "default") });
         return new JsonObject { ["entries"] = entries, ["managed"] = ManagedApps.DeepClone(), ["local"] = localApps.DeepClone() };
     }
     public async Task BroadcastAsync(JsonObject payload)

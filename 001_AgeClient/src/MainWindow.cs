@@ -238,7 +238,7 @@ internal sealed class MainWindow : Window
             // Messages are accepted only from an https page on age.local; any other source is
             // dropped before parsing.
             if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host != "age.local") return;
-            await Guard(() => CommandAsync(J.Parse(e.WebMessageAsJson)));
+            await Guard(() => CommandAsync(JsonExtensions.Parse(e.WebMessageAsJson)));
         };
         shell.CoreWebView2.NavigationStarting += (_, e) =>
         {
@@ -319,8 +319,8 @@ internal sealed class MainWindow : Window
             Panel.SetZIndex(shell, 3);
             // For otpSetup, the dialog's uri is rendered as a PNG QR code (ECC level M, 6 pixels
             // per module, quiet zone drawn) and attached as a data URI.
-            if (J.S(dialog, "type", "") == "otpSetup")
-                dialog["qr"] = "data:image/png;base64," + Convert.ToBase64String(QRCoder.PngByteQRCodeHelper.GetQRCode(J.S(dialog, "uri", ""), QRCoder.QRCodeGenerator.ECCLevel.M, 6, true));
+            if (JsonExtensions.GetString(dialog, "type", "") == "otpSetup")
+                dialog["qr"] = "data:image/png;base64," + Convert.ToBase64String(QRCoder.PngByteQRCodeHelper.GetQRCode(JsonExtensions.GetString(dialog, "uri", ""), QRCoder.QRCodeGenerator.ECCLevel.M, 6, true));
         }
         shell.CoreWebView2.PostWebMessageAsJson(state.ToJsonString());
     }
@@ -481,11 +481,11 @@ internal sealed class MainWindow : Window
 
     /// <summary>
     /// Fingerprint input: the origin, the serialized Me, the Admin flag and the three session
-    /// cookies sorted by name, all passed to J.Hash. Sorting makes age_session=b and age_mobile=a
+    /// cookies sorted by name, all passed to JsonExtensions.Hash. Sorting makes age_session=b and age_mobile=a
     /// read "age_mobile=a|age_session=b" in any jar order, and any change in sign-in or cookies
     /// changes the input.
     /// </summary>
-    private string CabinetSession() => J.Hash(app.Api.Origin?.ToString() + "|" + app.Me?.ToJsonString() + "|" + app.Admin + "|" + string.Join("|", app.Api.Cookies.GetCookies(app.Api.Origin).Cast<Cookie>().Where(c => c.Name is "age_mobile" or "age_session" or "age_checkout").OrderBy(c => c.Name).Select(c => c.Name + "=" + c.Value)));
+    private string CabinetSession() => JsonExtensions.Hash(app.Api.Origin?.ToString() + "|" + app.Me?.ToJsonString() + "|" + app.Admin + "|" + string.Join("|", app.Api.Cookies.GetCookies(app.Api.Origin).Cast<Cookie>().Where(c => c.Name is "age_mobile" or "age_session" or "age_checkout").OrderBy(c => c.Name).Select(c => c.Name + "=" + c.Value)));
 
     private async Task SyncCookiesAsync()
     {
@@ -592,8 +592,8 @@ internal sealed class MainWindow : Window
             for (int i = 0; i < 150 && generation == cabinetGeneration; i++)
             {
                 var condition = JsonNode.Parse(await cabinet.ExecuteScriptAsync("({me:typeof state!=='undefined'?state.me:null,failed:!!document.querySelector('.auth-card'),ready:!!document.querySelector('#content')&&!document.querySelector('#content .skeleton,.age-page-loading,.age-page-incoming')&&document.fonts.status==='loaded'})")) as JsonObject;
-                if (J.B(condition, "failed")) throw new InvalidDataException("Вход в кабинет не подтверждён. Повторите открытие раздела; при повторной ошибке войдите в AGE заново.");
-                if (J.B(condition, "ready"))
+                if (JsonExtensions.GetBool(condition, "failed")) throw new InvalidDataException("Вход в кабинет не подтверждён. Повторите открытие раздела; при повторной ошибке войдите в AGE заново.");
+                if (JsonExtensions.GetBool(condition, "ready"))
                 {
                     // A ready page must also report the same user and admin status as the
                     // controller.
@@ -643,7 +643,7 @@ internal sealed class MainWindow : Window
     private async Task CommandAsync(JsonObject command)
     {
         // Dispatches on the message's "action"; unknown actions are ignored.
-        switch (J.S(command, "action", ""))
+        switch (JsonExtensions.GetString(command, "action", ""))
         {
             case "ready":
                 SendState();
@@ -655,16 +655,16 @@ internal sealed class MainWindow : Window
                 else await app.ConnectAsync();
                 break;
             case "server":
-                await app.SelectServerAsync(J.S(command, "id", ""));
+                await app.SelectServerAsync(JsonExtensions.GetString(command, "id", ""));
                 break;
             case "subscription":
-                await app.SelectSubscriptionAsync(J.S(command, "key", ""));
+                await app.SelectSubscriptionAsync(JsonExtensions.GetString(command, "key", ""));
                 break;
             case "refresh":
                 await app.RefreshAsync(true);
                 break;
             case "ping":
-                var serverId = J.S(command, "id", "");
+                var serverId = JsonExtensions.GetString(command, "id", "");
                 // An empty id is passed as null.
                 await app.ProbeAsync(serverId.Length > 0 ? serverId : null);
                 break;
@@ -673,7 +673,7 @@ internal sealed class MainWindow : Window
                 break;
             case "login":
                 {
-                    var (username, password) = (J.S(command, "username", ""), J.S(command, "password", ""));
+                    var (username, password) = (JsonExtensions.GetString(command, "username", ""), JsonExtensions.GetString(command, "password", ""));
                     await app.LoginAsync(username, password);
                     break;
                 }
@@ -685,7 +685,7 @@ internal sealed class MainWindow : Window
                 break;
             case "otp":
                 {
-                    var (code, setup) = (J.S(command, "code", ""), J.B(command, "setup"));
+                    var (code, setup) = (JsonExtensions.GetString(command, "code", ""), JsonExtensions.GetBool(command, "setup"));
                     await app.VerifyOtpAsync(code, setup);
                     break;
                 }
@@ -702,7 +702,7 @@ internal sealed class MainWindow : Window
             // not undone under a dialog.
             case "overlayClosed": if (app.Dialog is null) Panel.SetZIndex(shell, 1); break;
             case "connection": HideCabinet(); break;
-            case "cabinet": await ShowCabinetAsync(J.S(command, "page", "subscriptions")); break;
+            case "cabinet": await ShowCabinetAsync(JsonExtensions.GetString(command, "page", "subscriptions")); break;
             case "accountSetup":
                 app.CloseDialog();
                 await ShowCabinetAsync("mailAccount");
@@ -717,7 +717,7 @@ internal sealed class MainWindow : Window
                 await ShowCabinetAsync(cabinetPage);
                 break;
             case "theme":
-                app.SetTheme(J.S(command, "mode", ""));
+                app.SetTheme(JsonExtensions.GetString(command, "mode", ""));
                 // Only an existing cabinet needs the new script and a live patch of the current
                 // page.
                 if (cabinetInitialized)
@@ -730,13 +730,13 @@ internal sealed class MainWindow : Window
                 {
                     // The same dark or light color is applied to the cabinet background, the
                     // window background and the frame.
-                    cabinet.DefaultBackgroundColor = J.B(command, "dark")
+                    cabinet.DefaultBackgroundColor = JsonExtensions.GetBool(command, "dark")
                         ? System.Drawing.Color.FromArgb(255, 0x1D, 0x17, 0x19)
                         : System.Drawing.Color.FromArgb(255, 0xF5, 0xF4, 0xF2);
-                    Background = new System.Windows.Media.SolidColorBrush(J.B(command, "dark")
+                    Background = new System.Windows.Media.SolidColorBrush(JsonExtensions.GetBool(command, "dark")
                         ? System.Windows.Media.Color.FromRgb(0x1D, 0x17, 0x19)
                         : System.Windows.Media.Color.FromRgb(0xF5, 0xF4, 0xF2));
-                    FrameTheme(J.B(command, "dark"));
+                    FrameTheme(JsonExtensions.GetBool(command, "dark"));
                     break;
                 }
             case "purchase":
@@ -751,7 +751,7 @@ internal sealed class MainWindow : Window
                 app.CloseDialog();
                 break;
             case "external":
-                External(J.S(command, "url", ""));
+                External(JsonExtensions.GetString(command, "url", ""));
                 break;
             case "about":
                 External(new Uri(app.Api.Origin, "/").ToString());
@@ -780,7 +780,7 @@ internal sealed class MainWindow : Window
                 installedApps = observedApps;
                 app.Show("apps", "Маршрутизация приложений", "Правила администратора имеют приоритет. Для остальных приложений можно выбрать свой режим.", app.AppsState(installedApps));
                 break;
-            case "appSet": await app.SetAppAsync(J.S(command, "path", ""), J.S(command, "mode", "")); app.Show("apps", "Маршрутизация приложений", "Правила администратора имеют приоритет.", app.AppsState(installedApps)); break;
+            case "appSet": await app.SetAppAsync(JsonExtensions.GetString(command, "path", ""), JsonExtensions.GetString(command, "mode", "")); app.Show("apps", "Маршрутизация приложений", "Правила администратора имеют приоритет.", app.AppsState(installedApps)); break;
             case "appChoose":
                 var dialog = new OpenFileDialog { Filter = "Приложение Windows (*.exe)|*.exe", CheckFileExists = true, Multiselect = false };
                 // The chosen path is passed to the dialog with forward slashes.
@@ -801,9 +801,9 @@ internal sealed class MainWindow : Window
                 // The Run value holds the quoted process path plus --tray. Disabling deletes it
                 // without throwing when it is absent; the setting is saved and the state resent.
                 using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                    if (J.B(command, "enabled")) key.SetValue("AGE", $"\"{Environment.ProcessPath}\" --tray");
+                    if (JsonExtensions.GetBool(command, "enabled")) key.SetValue("AGE", $"\"{Environment.ProcessPath}\" --tray");
                     else key.DeleteValue("AGE", false);
-                app.Settings["autostart"] = J.B(command, "enabled");
+                app.Settings["autostart"] = JsonExtensions.GetBool(command, "enabled");
                 app.Store.Save("settings", app.Settings);
                 SendState();
                 break;
@@ -811,7 +811,7 @@ internal sealed class MainWindow : Window
                 await QuitAsync();
                 break;
             case "copy":
-                var value = J.S(command, "text", "");
+                var value = JsonExtensions.GetString(command, "text", "");
                 // Copies only text up to 8192 characters and schedules the clipboard to be
                 // cleared.
                 if (value.Length <= 8192)

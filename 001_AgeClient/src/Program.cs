@@ -4,6 +4,7 @@
  * restore its window and then exits. The first instance registers its notification identity,
  * creates the main window (hidden with --tray), and runs WPF until explicit shutdown.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;

@@ -49,8 +49,8 @@ internal sealed class UpdateManager
             response.EnsureSuccessStatusCode();
             // The response body is capped at 24,000 bytes before it is parsed.
             byte[] payload = await ApiClient.ReadBoundedAsync(response.Content, 24_000, default);
-            JsonObject payloadJson = J.Parse(Encoding.UTF8.GetString(payload));
-            if (!J.B(payloadJson, "available"))
+            JsonObject payloadJson = JsonExtensions.Parse(Encoding.UTF8.GetString(payload));
+            if (!JsonExtensions.GetBool(payloadJson, "available"))
             {
                 if (manual) app.Show("message", "Обновление AGE", "Установлена версия 1.1.6. Обновлений пока нет.");
                 return;
@@ -68,7 +68,7 @@ internal sealed class UpdateManager
             release = parsed;
             // Deferral applies only to automatic checks. The release is still stored, so a
             // download stays possible.
-            if (!manual && J.N(app.Settings, "updateDeferred") > DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
+            if (!manual && JsonExtensions.GetLong(app.Settings, "updateDeferred") > DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
             // The supported flag lets the dialog show when Windows is too old. DownloadAsync
             // enforces the same build check.
             app.Show("update", $"Доступна версия {release.Version}", release.Notes, new JsonObject { ["size"] = release.Size, ["supported"] = Environment.OSVersion.Version.Build >= release.MinBuild });
@@ -125,7 +125,7 @@ internal sealed class UpdateManager
                     if (DateTime.UtcNow - last > TimeSpan.FromMilliseconds(150))
                     {
                         last = DateTime.UtcNow;
-                        if (app.Dialog is JsonObject dialog && J.S(dialog, "type", "") == "download") { app.Dialog["progress"] = (int)(total * 100 / value.Size); app.ShowProgress(); }
+                        if (app.Dialog is JsonObject dialog && JsonExtensions.GetString(dialog, "type", "") == "download") { app.Dialog["progress"] = (int)(total * 100 / value.Size); app.ShowProgress(); }
                     }
                 }
                 await output.FlushAsync(ct);
