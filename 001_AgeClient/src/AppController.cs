@@ -583,17 +583,17 @@ public sealed class AppController : IDisposable
         // Bumping the session and pairing epochs first makes any running refresh or pairing loop
         // discard its results.
         sessionEpoch++; pairEpoch++; adminExpiry = 0;
-        await DisconnectAsync();
         try
         {
+            await DisconnectAsync();
             // The revision sent is at least 1, even for an installation that never synced.
             await Api.RequestAsync("/api/mobile/sync/unregister", new JsonObject { ["installation_id"] = Installation, ["revision"] = Math.Max(1, revision) });
             await Api.RequestAsync("/api/auth/logout", new JsonObject());
         }
         finally
         {
-            // Local cookies, snapshot and account data are cleared even if the unregister or
-            // logout call fails.
+            // Local cookies, snapshot and account data are cleared even if the service stop, the
+            // unregister or the logout call fails.
             Api.ClearCookies(); Store.Delete("snapshot"); Store.Delete("pending");
             Me = null; subscriptions = new(); catalogs = new(); policy = new(); Dialog = null; AccountCleared?.Invoke(); Notify();
         }

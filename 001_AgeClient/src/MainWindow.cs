@@ -197,11 +197,11 @@ internal sealed class MainWindow : Window
         Closed += (_, _) => Dispose();
         statusTimer.Tick += async (_, _) =>
         {
-            // The flag is reset in finally, so an exception from TickAsync does not stop later
-            // ticks.
+            // Guard passes an exception from TickAsync to app.Report, and the flag is reset in
+            // finally, so a failed tick does not stop later ticks.
             if (polling) return;
             polling = true;
-            try { await app.TickAsync(); }
+            try { await Guard(app.TickAsync); }
             finally { polling = false; }
         };
         syncTimer.Tick += async (_, _) =>

@@ -14,6 +14,7 @@ namespace Age.Tests;
 /// loopback listener that accepts the CONNECT tunnel and answers over TLS with a certificate it
 /// makes and trusts for the current user.
 /// </summary>
+[Collection("UserRoot")]
 public sealed class ApiClientTests : IDisposable
 {
     const string Host = "api.age-test.example";
