@@ -213,8 +213,9 @@ public sealed class AppController : IDisposable
     public async Task RefreshAsync(bool force = false)
     {
         // WaitAsync(0) fails at once when a refresh is already running, so overlapping calls are
-        // skipped, not queued.
-        if (!await refreshGate.WaitAsync(0)) return;
+        // skipped, not queued. A forced refresh waits for the running one instead, because that one
+        // drops its results when a login changed the session meanwhile.
+        if (!await refreshGate.WaitAsync(force ? Timeout.Infinite : 0)) return;
         int epoch = sessionEpoch;
         refreshing = true; refreshMessage = "Проверяем данные сервиса…"; Notify();
         try

@@ -94,8 +94,8 @@ internal sealed class UpdateManager
         WindowsRelease value = release ?? throw new InvalidDataException("Сначала проверьте обновления");
         if (Environment.OSVersion.Version.Build < value.MinBuild) throw new InvalidDataException("Для этой версии нужен более новый Windows");
         // Any earlier download's token is cancelled before its source is replaced.
-        download?.Cancel(); download = new CancellationTokenSource();
-        var ct = download.Token;
+        download?.Cancel(); var source = download = new CancellationTokenSource();
+        var ct = source.Token;
         string directory = Path.Combine(Constants.UserRoot, "Updates"); Directory.CreateDirectory(directory);
         // A random name opened with CreateNew always yields a fresh file and never reuses an
         // existing one.
@@ -144,12 +144,15 @@ internal sealed class UpdateManager
             // quit runs even if disconnecting throws.
             try { await app.DisconnectAsync(); } finally { quit(); }
         }
-        catch (OperationCanceledException) { app.Show("message", "Обновление отменено", "Текущая версия продолжает работать."); }
+        // Only the latest download reports a cancel, so an earlier one does not overwrite its
+        // dialog.
+        catch (OperationCanceledException) when (ReferenceEquals(download, source)) { app.Show("message", "Обновление отменено", "Текущая версия продолжает работать."); }
         finally
         {
             // A non-cancellation exception leaves this method after the finally removes the
-            // partial file, and reaches the caller.
-            download = null;
+            // partial file, and reaches the caller. The field is cleared only if no newer download
+            // has replaced it.
+            if (ReferenceEquals(download, source)) download = null;
             if (!completed && File.Exists(file)) File.Delete(file);
         }
     }
