@@ -149,8 +149,8 @@ internal sealed class UpdateManager
         catch (OperationCanceledException) when (ReferenceEquals(download, source)) { app.Show("message", "Обновление отменено", "Текущая версия продолжает работать."); }
         finally
         {
-            // A non-cancellation exception leaves this method after the finally removes the
-            // partial file, and reaches the caller. The field is cleared only if no newer download
+            // A non-cancellation exception, or the cancel of a replaced download, leaves this
+            // method after the finally removes the partial file, and reaches the caller. The field is cleared only if no newer download
             // has replaced it.
             if (ReferenceEquals(download, source)) download = null;
             if (!completed && File.Exists(file)) File.Delete(file);
