@@ -150,8 +150,8 @@ internal sealed class UpdateManager
         finally
         {
             // A non-cancellation exception, or the cancel of a replaced download, leaves this
-            // method after the finally removes the partial file, and reaches the caller. The field is cleared only if no newer download
-            // has replaced it.
+            // method after the finally removes the partial file, and reaches the caller. The field
+            // is cleared only if no newer download has replaced it.
             if (ReferenceEquals(download, source)) download = null;
             if (!completed && File.Exists(file)) File.Delete(file);
         }
