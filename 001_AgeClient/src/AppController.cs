@@ -172,8 +172,7 @@ public sealed class AppController : IDisposable
             // The first call locks any admin session left open on the server, so each start begins
             // without admin rights.
             await Api.RequestAsync("/api/mobile/admin/lock", new JsonObject());
-            var me = await Api.RequestAsync("/api/me");
-            Me = me;
+            Me = await Api.RequestAsync("/api/me");
             await RefreshAsync(false);
             StartEvents();
         }

@@ -672,11 +672,8 @@ internal sealed class MainWindow : Window
                 app.Show("login", "Личный кабинет", "", null);
                 break;
             case "login":
-                {
-                    var (username, password) = (JsonExtensions.GetString(command, "username", ""), JsonExtensions.GetString(command, "password", ""));
-                    await app.LoginAsync(username, password);
-                    break;
-                }
+                await app.LoginAsync(JsonExtensions.GetString(command, "username", ""), JsonExtensions.GetString(command, "password", ""));
+                break;
             case "pair":
                 await app.PairAsync(false);
                 break;
@@ -684,11 +681,8 @@ internal sealed class MainWindow : Window
                 await app.AdminAccessAsync();
                 break;
             case "otp":
-                {
-                    var (code, setup) = (JsonExtensions.GetString(command, "code", ""), JsonExtensions.GetBool(command, "setup"));
-                    await app.VerifyOtpAsync(code, setup);
-                    break;
-                }
+                await app.VerifyOtpAsync(JsonExtensions.GetString(command, "code", ""), JsonExtensions.GetBool(command, "setup"));
+                break;
             case "adminLock":
                 await app.LockAdminAsync();
                 break;
@@ -776,8 +770,7 @@ internal sealed class MainWindow : Window
                 app.Show("message", "Маршрутизация приложений", "Собираем список приложений…", null);
                 // An interim message is shown while the scan runs on the thread pool; the result
                 // is cached for appSet.
-                var observedApps = await Task.Run(InstalledApps.List);
-                installedApps = observedApps;
+                installedApps = await Task.Run(InstalledApps.List);
                 app.Show("apps", "Маршрутизация приложений", "Правила администратора имеют приоритет. Для остальных приложений можно выбрать свой режим.", app.AppsState(installedApps));
                 break;
             case "appSet": await app.SetAppAsync(JsonExtensions.GetString(command, "path", ""), JsonExtensions.GetString(command, "mode", "")); app.Show("apps", "Маршрутизация приложений", "Правила администратора имеют приоритет.", app.AppsState(installedApps)); break;
@@ -850,7 +843,7 @@ internal sealed class MainWindow : Window
         try { await app.DisconnectAsync(); } catch { }
         quitting = true;
         Close();
-        System.Windows.Application.Current.Shutdown();
+        Application.Current.Shutdown();
     }
 
     private void Dispose()

@@ -30,7 +30,7 @@ internal static class Probe
         // core can bind it.
         TcpListener reserve = new(IPAddress.Loopback, 0); reserve.Start(); int port = ((IPEndPoint)reserve.LocalEndpoint).Port; reserve.Stop();
         string root = Path.Combine(Constants.UserRoot, "Probe", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
-        Process? process = null; object? failure = null; long result = 0;
+        Process? process = null; Exception? failure = null; long result = 0;
         try
         {
             // The outbound is cloned because a JsonNode can have only one parent, and it is still
@@ -75,7 +75,7 @@ internal static class Probe
         }
         catch { }
         // Rethrowing through ExceptionDispatchInfo keeps the original stack trace.
-        if (failure is Exception error) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         return result;
     }
 
