@@ -131,8 +131,8 @@ public sealed class ApiClient : IDisposable
         // container used afterwards.
         using var handler = new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false };
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
-        using var r = await client.PostAsJsonAsync(new Uri(target, "/api/mobile/sync/migrate"), new { installation_id = installation, ticket }, ct);
-        r.EnsureSuccessStatusCode();
+        using var migrateResponse = await client.PostAsJsonAsync(new Uri(target, "/api/mobile/sync/migrate"), new { installation_id = installation, ticket }, ct);
+        migrateResponse.EnsureSuccessStatusCode();
         using var meResponse = await client.GetAsync(new Uri(target, "/api/me"), ct);
         meResponse.EnsureSuccessStatusCode();
         var me = JsonExtensions.Parse(await meResponse.Content.ReadAsStringAsync(ct));

@@ -53,10 +53,9 @@ public static class Routing
                 {
                     // A null entry becomes an empty string, so the length check below rejects it.
                     var value = item?.GetValue<string>() ?? "";
-                    var length = value.Length;
                     // User rules may not start with "ext:", so the only external-file references
                     // in the output are the ones Rules builds from geoip: and geosite: entries.
-                    if (length is < 1 or > 2048 || value.StartsWith("ext:") || value.Any(char.IsControl)) throw new InvalidDataException("Неверное правило");
+                    if (value.Length is < 1 or > 2048 || value.StartsWith("ext:") || value.Any(char.IsControl)) throw new InvalidDataException("Неверное правило");
                 }
             }
         foreach (var side in new[] { "Remote", "Domestic" })
@@ -128,7 +127,7 @@ public static class Routing
         // For example, rule "C:/Apps/" matches path "C:\Apps\x.exe" because that path normalizes
         // to "C:/Apps/x.exe".
         if (rule.EndsWith('/')) return normalized.StartsWith(rule, StringComparison.OrdinalIgnoreCase);
-        if (!rule.Contains('/')) return System.IO.Path.GetFileNameWithoutExtension(normalized).Equals(rule.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? rule[..^4] : rule, StringComparison.OrdinalIgnoreCase);
+        if (!rule.Contains('/')) return Path.GetFileNameWithoutExtension(normalized).Equals(rule.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? rule[..^4] : rule, StringComparison.OrdinalIgnoreCase);
         return normalized.Equals(rule, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -322,9 +321,8 @@ public static class Routing
             // Proxied domains resolve through the remote server and direct domains through the
             // domestic one, with no fallback. The remote server is then added last as the default
             // for everything else.
-            foreach (var pair in new[] { ("Proxy", remote), ("Direct", domestic) })
+            foreach (var (group, address) in new[] { ("Proxy", remote), ("Direct", domestic) })
             {
-                var (group, address) = pair;
                 var domains = Rules(routing, group + "Sites", geosite);
                 if (domains.Count > 0)
                     dnsServers.Add(new JsonObject { ["address"] = address, ["domains"] = domains, ["skipFallback"] = true });
