@@ -13,7 +13,7 @@ public sealed class ProtectedStore
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("AGE.Windows.ProtectedStore");
 
-    private static string File(string name) => Path.Combine(Constants.UserRoot, name + ".bin");
+    private static string FilePath(string name) => Path.Combine(Constants.UserRoot, name + ".bin");
 
     /// <summary>
     /// A missing, unreadable or non-object file gives null.
@@ -22,7 +22,7 @@ public sealed class ProtectedStore
     {
         try
         {
-            var data = System.IO.File.ReadAllBytes(File(name));
+            var data = File.ReadAllBytes(FilePath(name));
             if (OperatingSystem.IsWindows()) data = ProtectedData.Unprotect(data, Entropy, DataProtectionScope.CurrentUser);
             return JsonExtensions.Parse(Encoding.UTF8.GetString(data));
         }
@@ -38,10 +38,10 @@ public sealed class ProtectedStore
         Directory.CreateDirectory(Constants.UserRoot);
         var data = Encoding.UTF8.GetBytes(value.ToJsonString());
         if (OperatingSystem.IsWindows()) data = ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
-        var temp = File(name) + ".tmp";
-        System.IO.File.WriteAllBytes(temp, data);
-        System.IO.File.Move(temp, File(name), true);
+        var temp = FilePath(name) + ".tmp";
+        File.WriteAllBytes(temp, data);
+        File.Move(temp, FilePath(name), true);
     }
 
-    public void Delete(string name) => System.IO.File.Delete(File(name));
+    public void Delete(string name) => File.Delete(FilePath(name));
 }
